@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -18,10 +19,12 @@ namespace SkateCompany.Tests;
 // Then plays the game's part: rounds, players with the stock skeleton, items in hand.
 internal static class Host
 {
-    internal static readonly string LoadLog;
-    private static readonly GameNetworkManager Network;
+    internal static string LoadLog = "";
+    private static GameNetworkManager Network = null!;
 
-    static Host()
+    // Runs as the test assembly loads, so whichever test runs first finds the plug-in loaded.
+    [ModuleInitializer]
+    internal static void LoadPlugins()
     {
         string config = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
         Directory.CreateDirectory(config);
