@@ -13,6 +13,8 @@ internal sealed class SkateVisual : MonoBehaviour
     /// </summary>
     private PlayerControllerB? _lastHolder;
 
+    private PlayerControllerB? Holder => _item != null ? _item.playerHeldBy : null;
+
     private void Awake()
     {
         _item = GetComponent<GrabbableObject>();
@@ -20,7 +22,7 @@ internal sealed class SkateVisual : MonoBehaviour
 
     private void LateUpdate()
     {
-        PlayerControllerB? holder = _item != null ? _item.playerHeldBy : null;
+        PlayerControllerB? holder = Holder;
         if (_lastHolder != null && _lastHolder != holder)
             RiderPose.Tick(_lastHolder);
         _lastHolder = holder;
@@ -46,6 +48,6 @@ internal sealed class SkateVisual : MonoBehaviour
 
     internal void DoTrick()
     {
-        RiderPose.Trick(_item != null ? _item.playerHeldBy : null);
+        RiderPose.Trick(Holder);
     }
 }

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
@@ -153,7 +154,7 @@ public class SkatingTests
             used = new GameObject("Key").AddComponent<GrabbableObject>();
         used.playerHeldBy = player;
         player.thisController.isGrounded = reason != "in the air";
-        AccessTools.Field(typeof(PlayerControllerB), "isJumping").SetValue(player, reason == "jumping");
+        IsJumpingField.SetValue(player, reason == "jumping");
 
         string heard = Host.Capture(() => used.ItemActivate(true, reason != "release"));
 
@@ -162,8 +163,9 @@ public class SkatingTests
         Host.Hold(player, null);
     }
 
-    private static bool IsJumping(PlayerControllerB player) =>
-        (bool)AccessTools.Field(typeof(PlayerControllerB), "isJumping").GetValue(player)!;
+    private static readonly FieldInfo IsJumpingField = AccessTools.Field(typeof(PlayerControllerB), "isJumping");
+
+    private static bool IsJumping(PlayerControllerB player) => (bool)IsJumpingField.GetValue(player)!;
 
     private static Item NewItem(string name)
     {
