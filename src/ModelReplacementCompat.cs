@@ -3,7 +3,6 @@ using System.Reflection;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using HarmonyLib;
-using UnityEngine;
 
 namespace SkateCompany;
 

@@ -140,7 +140,7 @@ internal sealed class RiderPose
 
         // The floor keeps the speed division finite on a zero-length frame.
         float dt = Mathf.Max(Time.deltaTime, 0.0001f);
-        Vector3 delta = (body.position - _lastPos);
+        Vector3 delta = body.position - _lastPos;
         _lastPos = body.position;
         delta.y = 0f;
         float speed = delta.magnitude / dt; // m/s
