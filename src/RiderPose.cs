@@ -208,13 +208,13 @@ internal sealed class RiderPose
         Add(_footR, Quaternion.AngleAxis(-20f, fwd));
     }
 
-    private void ApplyRollerblades(Transform body, float trick, float trickT)
+    private void ApplyRollerblades(Transform body, float trick, float trickMix)
     {
         // Body spin around its own up axis during the trick.
         Vector3 up = body.up;
         // One full turn over the trick. The linear mix is used here, and the sine curve only gates
         // it.
-        float yaw = trick > 0f ? 360f * trickT : 0f;
+        float yaw = trick > 0f ? 360f * trickMix : 0f;
         Quaternion spin = Quaternion.AngleAxis(yaw, up);
         Vector3 fwd = spin * body.right;  // body's sideways, flat, after the spin
         Vector3 side = spin * body.forward;
