@@ -121,7 +121,7 @@ internal static class SkateTrickPatch
 {
     private static readonly System.Reflection.MethodInfo? PlayerJump =
         AccessTools.Method(typeof(PlayerControllerB), "PlayerJump");
-    private static readonly System.Reflection.FieldInfo IsJumping =
+    private static readonly System.Reflection.FieldInfo? IsJumping =
         AccessTools.Field(typeof(PlayerControllerB), "isJumping");
     private static readonly System.Reflection.FieldInfo? JumpCoroutine =
         AccessTools.Field(typeof(PlayerControllerB), "jumpCoroutine");
